@@ -98,8 +98,9 @@ namespace Apache.NMS.ActiveMQ
         private readonly Dictionary<string, Consumer> consumers = new Dictionary<string, Consumer>();
         private TcpClient client;
         // The broker's latest RECEIPT or ERROR, which a subscribing call waits for under the
-        // consumers lock.
+        // consumers lock while the reader thread runs.
         private Frame reply;
+        private bool reading;
         private Stream input;
         private Stream output;
 
@@ -145,13 +146,14 @@ namespace Apache.NMS.ActiveMQ
             output = client.GetStream();
             input = new BufferedStream(output);
             Send("CONNECT", "accept-version:1.1", "host:" + tcpUri.Host, "login:" + userName, "passcode:" + password, "client-id:" + ClientId);
-            reply = ReadFrame();
-            if (reply == null || reply.Command != "CONNECTED")
+            Frame connected = ReadFrame();
+            if (connected == null || connected.Command != "CONNECTED")
             {
                 client.Close();
                 client = null;
-                throw new IOException("The broker refused the connection: " + Reason(reply));
+                throw new IOException("The broker refused the connection: " + Reason(connected));
             }
+            reading = true;
             new Thread(Read) { IsBackground = true, Name = "STOMP reader" }.Start();
         }
 
@@ -175,11 +177,11 @@ namespace Apache.NMS.ActiveMQ
                 // The receipt shows that the broker holds the subscription before this returns, so
                 // nothing published after the call is missed.
                 Send("SUBSCRIBE", "id:" + name, "destination:/topic/" + topicName, "ack:auto", "activemq.subscriptionName:" + name, "receipt:" + name);
-                while (reply == null)
+                while (reply == null && reading)
                     Monitor.Wait(consumers);
                 answer = reply;
             }
-            if (answer.Command != "RECEIPT")
+            if (answer?.Command != "RECEIPT")
                 throw new IOException("The broker refused the subscription: " + Reason(answer));
             return consumer;
         }
@@ -245,10 +247,11 @@ namespace Apache.NMS.ActiveMQ
                         {
                             reply = frame;
                             Monitor.PulseAll(consumers);
+                            continue;
                         }
                         consumers.TryGetValue(frame.Header("subscription") ?? "", out consumer);
                     }
-                    if (frame.Command != "MESSAGE" || consumer == null)
+                    if (consumer == null)
                         continue;
                     // The broker marks a bytes message with content-length and sends text without it.
                     if (frame.Header("content-length") == null)
@@ -263,10 +266,10 @@ namespace Apache.NMS.ActiveMQ
             catch (ObjectDisposedException)
             {
             }
-            // A call still waiting for the broker's answer learns that none will come.
+            // A call waiting for the broker's answer, now or later, learns that none will come.
             lock (consumers)
             {
-                reply = new Frame { Command = "ERROR" };
+                reading = false;
                 Monitor.PulseAll(consumers);
             }
         }
@@ -299,26 +302,23 @@ namespace Apache.NMS.ActiveMQ
                     frame.Headers[line.Substring(0, colon)] = line.Substring(colon + 1);
             }
             string length = frame.Header("content-length");
-            var body = new MemoryStream();
             int next;
             if (length != null)
             {
-                var bytes = new byte[int.Parse(length)];
-                for (int read = 0, count; read < bytes.Length; read += count)
-                    if ((count = input.Read(bytes, read, bytes.Length - read)) == 0)
+                frame.Body = new byte[int.Parse(length)];
+                for (int read = 0, count; read < frame.Body.Length; read += count)
+                    if ((count = input.Read(frame.Body, read, frame.Body.Length - read)) == 0)
                         return null;
-                body.Write(bytes, 0, bytes.Length);
                 next = input.ReadByte();
             }
             else
             {
+                var body = new MemoryStream();
                 while ((next = input.ReadByte()) > 0)
                     body.WriteByte((byte)next);
+                frame.Body = body.ToArray();
             }
-            if (next < 0)
-                return null;
-            frame.Body = body.ToArray();
-            return frame;
+            return next < 0 ? null : frame;
         }
 
         /// <summary>
