@@ -89,32 +89,32 @@ namespace amqconsumer
                 return;
             }
             // The socket is bound to the configured local port, so outgoing datagrams leave from
-            // SOURCE_PORT.
-            udpClient = new UdpClient(SOURCE_PORT);
-            listStatus.Dispatcher.Invoke(() =>
-            {
-                listStatus.Items.Add("Setting UDP destination to " + DEST_IP + " on port " + DEST_PORT + " using source port " + SOURCE_PORT);
-            });
-            ConnectionFactory factory = new ConnectionFactory(new Uri(BROKER_FAILOVER));
-            factory.UserName = BROKER_USERNAME;
-            factory.Password = BROKER_PASSWORD;
-
+            // SOURCE_PORT. A port in use or a malformed BROKER_FAILOVER is reported like a broker
+            // error instead of ending the program.
             try
             {
-                connection = factory.CreateConnection();
-                Guid myUUID = Guid.NewGuid();
+                udpClient = new UdpClient(SOURCE_PORT);
                 listStatus.Dispatcher.Invoke(() =>
                 {
-                    listStatus.Items.Add("ClientID MR" + myUUID.ToString());
+                    listStatus.Items.Add("Setting UDP destination to " + DEST_IP + " on port " + DEST_PORT + " using source port " + SOURCE_PORT);
+                });
+                ConnectionFactory factory = new ConnectionFactory(new Uri(BROKER_FAILOVER));
+                factory.UserName = BROKER_USERNAME;
+                factory.Password = BROKER_PASSWORD;
+
+                connection = factory.CreateConnection();
+                listStatus.Dispatcher.Invoke(() =>
+                {
+                    listStatus.Items.Add("ClientID " + BROKER_CLIENT_ID);
                 });
                 // The client ID is set before Start and before any session is created.
-                connection.ClientId = "MR" + myUUID.ToString();
+                connection.ClientId = BROKER_CLIENT_ID;
                 connection.Start();
                 session = connection.CreateSession(AcknowledgementMode.AutoAcknowledge);
                 ITopic theTopic = session.GetTopic(TOPIC_NAME);
-                // The durable subscription name is the same "MR" plus GUID string used as the
-                // client ID.
-                consumer = session.CreateDurableConsumer(theTopic, "MR" + myUUID.ToString(), null, false);
+                // The configured client ID and subscription name stay the same from run to run, so
+                // the broker keeps what was published while the program was away.
+                consumer = session.CreateDurableConsumer(theTopic, BROKER_CONSUMER_ID, null, false);
                 consumer.Listener += Consumer_Listener;
                 listStatus.Dispatcher.Invoke(() =>
                 {
@@ -182,14 +182,16 @@ namespace amqconsumer
 
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            // Resources close from consumer to connection. Each may still be null if Init stopped
-            // early or the connection attempt failed.
+            // Resources close from consumer to connection, then the UDP socket. Each may still be
+            // null if Init stopped early or the connection attempt failed.
             if (consumer != null)
                 consumer.Close();
             if (session != null)
                 session.Close();
             if (connection != null)
                 connection.Close();
+            if (udpClient != null)
+                udpClient.Close();
         }
     }
 }
