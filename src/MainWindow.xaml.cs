@@ -145,7 +145,7 @@ namespace amqconsumer
         private void Consumer_Listener(IMessage message)
         {
             // Only text messages are forwarded; any other message type is ignored.
-            if (message as ITextMessage is ITextMessage msg)
+            if (message is ITextMessage msg)
             {
                 // Each message is framed between 0x02 and 0x03 bytes, so the text "abc" goes out
                 // as 5 bytes: 0x02, 'a', 'b', 'c', 0x03.
